@@ -148,10 +148,10 @@ namespace WindowsService.FeedbackServer
 				// name containing either character would end the bracket or literal early and
 				// change the statement.
 				tempCommand.AppendFormat(@"BACKUP DATABASE [{0}] TO  DISK = N'{1}' WITH NOFORMAT, NOINIT,  NAME = N'{2}-Full Database Backup', SKIP, NOREWIND, NOUNLOAD,  STATS = 10",
-					EscapeIdentifier(databaseName), EscapeLiteral(databaseFile.ToFileSystemPath()), EscapeLiteral(configuration.DatabaseName));
+					EscapeIdentifier(databaseName), EscapeLiteral(databaseFile.ToFileSystemPath()), EscapeLiteral(databaseName));
 				tempCommand.AppendLine();
 				tempCommand.AppendFormat(@"BACKUP LOG [{0}] TO  DISK = N'{1}' WITH NOFORMAT, NOINIT,  NAME = N'{2}-Transaction Log  Backup', SKIP, NOREWIND, NOUNLOAD,  STATS = 10",
-					EscapeIdentifier(databaseName), EscapeLiteral(logFile.ToFileSystemPath()), EscapeLiteral(configuration.DatabaseName));
+					EscapeIdentifier(databaseName), EscapeLiteral(logFile.ToFileSystemPath()), EscapeLiteral(databaseName));
 				tempCommand.AppendLine();
 				tempCommand.AppendFormat(@"USE [{0}]", EscapeIdentifier(databaseName));
 				tempCommand.AppendLine();
@@ -201,7 +201,7 @@ namespace WindowsService.FeedbackServer
 			string configFile = Registry.TorbeTraSharedLocalMachine.GetString("PulseServerWebSite", null);
 			FeedbackServerWebSiteConfiguration configuration = new FeedbackServerWebSiteConfiguration(configFile, "/");
 
-			string type = Value.GetStringValue(configuration.BackupInterval, "Daily");
+			string type = Value.GetStringValue(configuration.BackupInterval, "Daily").ToUpperInvariant();
 			string day = Value.GetStringValue(configuration.BackupIntervalDay, "Sunday");
 			DateTime time = Value.GetDateTimeValue(configuration.BackupIntervalTime, DateTime.MinValue);
 			DateTime now = DateTime.Now;
@@ -213,14 +213,14 @@ namespace WindowsService.FeedbackServer
 			// A schedule type other than "Daily" or "Weekly" leaves runTime at MinValue, so the
 			// difference from now is negative.
 			DateTime runTime = DateTime.MinValue;
-			if (type == "Daily")
+			if (type == "DAILY")
 			{
 				runTime = new DateTime(now.Year, now.Month, now.Day, time.Hour, time.Minute, time.Second);
 				// A run time equal to now is kept for today; only a time already past moves to
 				// tomorrow.
 				if (runTime < now) { runTime = runTime.AddDays(1); }
 			}
-			else if (type == "Weekly")
+			else if (type == "WEEKLY")
 			{
 				// Day names are matched without regard to case; an unknown name makes Enum.Parse
 				// throw.
@@ -250,10 +250,10 @@ namespace WindowsService.FeedbackServer
 			try
 			{
 				DateTime now = DateTime.Now;
-				// Manifests run at 23:50; after a run the next one is forced to the following day,
-				// so a run that ends before midnight does not fire again the same night.
+				// Manifests run at 23:50; after a run the next one is at least an hour away, so it
+				// does not fire again the same night, nor skip a night when a run ends after midnight.
 				DateTime runTime = new DateTime(now.Year, now.Month, now.Day, 23, 50, 0);
-				if (runNextDay || runTime < now) { runTime = runTime.AddDays(1); }
+				if (runTime < now.AddHours(runNextDay ? 1 : 0)) { runTime = runTime.AddDays(1); }
 
 				TimeSpan diff = runTime.Subtract(now);
 				this.mManifestTimer.Interval = diff.TotalMilliseconds;
